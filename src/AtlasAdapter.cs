@@ -432,13 +432,13 @@ namespace ZALNERO.Atlas.Adapter
             // These headers are added to every request. UserId is read from the hub at send time,
             // so it follows later user changes, and the boolean settings are sent as "True" or
             // "False".
-            this.Entities.SendingRequest2 += (_, e) =>
+            this.Entities.SendingRequest += (_, e) =>
                 {
-                    e.RequestMessage.SetHeader("CheckPermissions", AtlasAdapterSettings.CheckPermissions.ToString());
-                    e.RequestMessage.SetHeader("AutomaticLogging", AtlasAdapterSettings.AutomaticLogging.ToString());
-                    e.RequestMessage.SetHeader("ApplicationId", this.uniqueApplicationId);
-                    e.RequestMessage.SetHeader("UserId", this.Service.CurrentUserId.ToString());
-                    e.RequestMessage.SetHeader("MachineName", Environment.MachineName);
+                    e.RequestHeaders["CheckPermissions"] = AtlasAdapterSettings.CheckPermissions.ToString();
+                    e.RequestHeaders["AutomaticLogging"] = AtlasAdapterSettings.AutomaticLogging.ToString();
+                    e.RequestHeaders["ApplicationId"] = this.uniqueApplicationId;
+                    e.RequestHeaders["UserId"] = this.Service.CurrentUserId.ToString();
+                    e.RequestHeaders["MachineName"] = Environment.MachineName;
                 };
         }
 

@@ -47,7 +47,7 @@ namespace ZALNERO.Atlas.Adapter
 		{
 			// The skip check runs first, so skipped entries never touch the connection or the
 			// service.
-			if ( this.ShouldSkipManualLogging( operation, referenceObject ) )
+			if ( ShouldSkipManualLogging( operation, referenceObject ) )
 			{
 				return;
 			}
@@ -85,7 +85,7 @@ namespace ZALNERO.Atlas.Adapter
 		/// <param name="message">Information message</param>
 		public void Info(Crud operation, PermissionObject referenceObject, int objectId, string message, params object[] args)
 		{
-			if (this.ShouldSkipManualLogging(operation, referenceObject))
+			if (ShouldSkipManualLogging(operation, referenceObject))
 			{
 				return;
 			}

@@ -69,7 +69,7 @@ namespace ZALNERO.Atlas.Adapter
                     // Query and transport failures are swallowed, so the previously loaded lists
                     // stay in place. Any other exception is rethrown.
                     if (!(e is System.Data.Services.Client.DataServiceQueryException) &&
-                        !(e is System.Data.Services.Client.DataServiceTransportException))
+                        !(e is System.Net.WebException))
                         throw;
                 }
 

@@ -1,0 +1,7 @@
+namespace ZALNERO.Atlas.Interface
+{
+    public enum DynamicContext
+    {
+        None
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZALNERO.Atlas.Interface
+{
+    public enum LicenseState
+    {
+        Valid,
+        Invalid
+    }
+}
