@@ -44,8 +44,8 @@ namespace ZALNERO.Atlas.Adapter
         {
             XmlSerializer serializer = new XmlSerializer(typeof(ApplicationSettings));
             // File.Create truncates an existing file or creates a new one, and the whole list is
-            // rewritten each time. It throws if the folder in path does not exist, because Save
-            // does not create it.
+            // rewritten each time. The folder is created first when it does not exist yet.
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (XmlTextWriter fileWriter = new XmlTextWriter(File.Create(path), Encoding.UTF8))
             {
                 // Serialize the settings
@@ -226,7 +226,7 @@ namespace ZALNERO.Atlas.Adapter
             }
 
             // The setter only updates names that already exist; use Add to create a setting. Value
-            // is stored via "as string", so a non-string such as the int 5 is stored as null.
+            // is stored as its text, so the int 5 is stored as "5".
             set
             {
                 // Remove the old element and replace it with the new element, on the same position in the collection (because the order has to be preserved).
@@ -245,7 +245,7 @@ namespace ZALNERO.Atlas.Adapter
                 this.Settings.RemoveAt(pos);
 
                 // Put a new element with the same position in the list.
-                oldItem.Value = value as string;
+                oldItem.Value = value?.ToString();
                 // Inserting at the same index keeps the order of the list, and so the order
                 // written by Save.
                 this.Settings.Insert(pos, oldItem);

@@ -1125,14 +1125,12 @@ namespace ZALNERO.Atlas.Adapter
 
         private void InvokeDataBaseConnectionChanged(object sender, GenericEventArgs<bool> e)
         {
+            this.ConnectedRemotely = e.Parameter;
             if (this.DatabaseConnectedChanged == null)
                 return;
 
             this.ExecuteAsync(() =>
             {
-                // ConnectedRemotely follows this notification only while DatabaseConnectedChanged
-                // has a subscriber, because the early return above also skips this assignment.
-                this.ConnectedRemotely = e.Parameter;
                 this.DatabaseConnectedChanged(this, e.Parameter);
             });
         }

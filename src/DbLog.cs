@@ -54,7 +54,7 @@ namespace ZALNERO.Atlas.Adapter
 
 			//Only pass on the information if it is a remote connection.
 			//Otherwise do nothing and simply return silently, since exceptions should not be thrown anyway.
-			if (!adapter.ConnectedRemotely)
+			if (!Adapter.ConnectedRemotely)
 			{
 				return;
 			}
@@ -66,14 +66,14 @@ namespace ZALNERO.Atlas.Adapter
 				Crud = ( int? )operation,
 				Info = CreateMessage( message, args ),
 				MachineName = System.Environment.MachineName,
-				PatientId = adapter.Service.CurrentPatientId,
-				UserId = adapter.Service.CurrentUserId,
+				PatientId = Adapter.Service.CurrentPatientId,
+				UserId = Adapter.Service.CurrentUserId,
 				PermissionObjectId = ( int? )referenceObject,
 				ApplicationId = this.Adapter.Application.Guid
 			};
-			adapter.Entities.AddToLog( log );
+			Adapter.Entities.AddToLog( log );
 			// SaveChanges sends the entry at once, so each call costs one round trip.
-			adapter.Entities.SaveChanges();
+			Adapter.Entities.SaveChanges();
 		}
 
 		/// <summary>
@@ -92,7 +92,7 @@ namespace ZALNERO.Atlas.Adapter
 
 			//Only pass on the information if it is a remote connection.
 			//Otherwise do nothing and simply return silently, since exceptions should not be thrown anyway.
-			if ( !adapter.ConnectedRemotely )
+			if ( !Adapter.ConnectedRemotely )
 			{
 				return;
 			}
@@ -103,14 +103,14 @@ namespace ZALNERO.Atlas.Adapter
 				Crud = ( int? )operation,
 				Info = CreateMessage( message, args ),
 				MachineName = System.Environment.MachineName,
-				PatientId = adapter.Service.CurrentPatientId,
-				UserId = adapter.Service.CurrentUserId,
+				PatientId = Adapter.Service.CurrentPatientId,
+				UserId = Adapter.Service.CurrentUserId,
 				PermissionObjectId = ( int? )referenceObject,
 				ObjectId = objectId,
-				ApplicationId = adapter.Application.Guid
+				ApplicationId = Adapter.Application.Guid
 			};
-			adapter.Entities.AddToLog( log );
-			adapter.Entities.SaveChanges();
+			Adapter.Entities.AddToLog( log );
+			Adapter.Entities.SaveChanges();
 		}
 
 		/// <summary>

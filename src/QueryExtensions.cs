@@ -49,16 +49,16 @@ namespace ZALNERO.Atlas.Adapter
         }
 
         /// <summary>
-        /// Builds "$orderby=Type/Property asc" or "desc". p =&gt; p.Name on a Patient gives
-        /// "Patient/Name asc". Only the last member is used, so p.Address.City gives "Address/City"
-        /// when the type is named Address.
+        /// Builds "$orderby=Path asc" or "desc" from the navigation path of the property. p =&gt;
+        /// p.Name gives "Name asc", and s =&gt; s.Patient.Name gives "Patient/Name asc".
         /// </summary>
         public static IQueryable<T> OrderBy<T>(this IQueryable<T> query, Expression<Func<T, object>> sortProperty, bool ascending)
         {
             var member = GetMemberInfo(sortProperty);
             var propertyName = member.Member.Name;
-            var declaringTypeName = member.Expression.Type.Name;
-            return ((DataServiceQuery<T>)query).AddQueryOption("$orderby", declaringTypeName + "/" + propertyName + (ascending ? " asc" : " desc"));
+            for (var parent = member.Expression as MemberExpression; parent != null; parent = parent.Expression as MemberExpression)
+                propertyName = parent.Member.Name + "/" + propertyName;
+            return ((DataServiceQuery<T>)query).AddQueryOption("$orderby", propertyName + (ascending ? " asc" : " desc"));
         }
 
         /// <summary>

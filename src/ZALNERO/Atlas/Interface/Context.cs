@@ -125,9 +125,13 @@ namespace ZALNERO.Atlas.Interface
             this.Id = id;
             this.Name = name;
             this.QueryObjectType = queryObjectType;
-            // A null argument becomes an empty collection, so SubContexts is never null after
-            // construction.
-            this.SubContexts = subContexts ?? new ObservableCollection<IContext>();
+            // A null argument keeps the empty collection that this() created and hooked, so
+            // SubContexts is never null after construction. A given collection is hooked here.
+            if (subContexts != null)
+            {
+                this.SubContexts = subContexts;
+                this.SubContexts.CollectionChanged += (sender, args) => this.OnPropertyChanged("SubContexts");
+            }
             // A null argument becomes an empty list, so callers can enumerate OrderBy without a
             // null check. Each tuple holds a column name in Item1 and a direction in Item2. The
             // single-string overload passes "Descending" as the direction.
