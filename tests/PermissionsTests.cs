@@ -4,8 +4,34 @@ namespace ZALNERO.Atlas.Adapter.Tests
     using ZALNERO.Atlas.Interface;
     using Xunit;
 
+    [Collection("hub")]
     public class PermissionsTests
     {
+        private readonly HubFixture hub;
+
+        public PermissionsTests(HubFixture hub)
+        {
+            this.hub = hub;
+        }
+
+        [Fact]
+        public void PermissionsLoadTheUsersGroupsAndGrantNothingOnceTheLicenceIsRefused()
+        {
+            this.hub.WithModel(HubFixture.Tested, model =>
+            {
+                var permissions = new Permissions(model);
+                Assert.Single(model.Adapter.CurrentUser.Groups);
+                Assert.Contains(this.hub.Output, line => line.Contains("/Atlas.svc/PermissionGroup"));
+
+                Assert.Equal(Crud.None, permissions.GetPermission(PermissionObject.Dataset));
+                Assert.False(permissions.HasRead(PermissionObject.Dataset));
+                Assert.False(permissions.HasCreate(PermissionObject.Dataset));
+                Assert.False(permissions.HasUpdate(PermissionObject.Dataset));
+                Assert.False(permissions.HasDelete(PermissionObject.Dataset));
+                Assert.False(permissions.HasCurrentUserPermissionGroup());
+            });
+        }
+
         [Fact]
         public void GetFlagsListsTheSetBitsAndTheZeroMember()
         {

@@ -155,7 +155,7 @@ namespace ZALNERO.Atlas.Hub
             var rest = segments.Skip(1).ToList();
             if (entity != null && rest.Count > 0 && rest[0] != "$count")
             {
-                rows = ((IEnumerable)entity.GetType().GetProperty(rest[0]).GetValue(entity)).Cast<object>();
+                rows = ((IEnumerable)entity.GetType().GetProperty(rest[0].TrimEnd('(', ')')).GetValue(entity)).Cast<object>();
                 rest.RemoveAt(0);
             }
 
