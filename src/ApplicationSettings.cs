@@ -25,7 +25,7 @@ namespace ZALNERO.Atlas.Adapter
         public ApplicationSettings()
         {
             // A new instance starts with an empty list. Load also returns one of these when the
-            // file is missing or cannot be read.
+            // file is missing.
             this.Settings = new List<Setting>();
         }
 
@@ -73,8 +73,7 @@ namespace ZALNERO.Atlas.Adapter
                 try
                 {
                     // Any deserialization failure, such as malformed XML or an unexpected layout,
-                    // yields an empty list. A later Save then replaces the unreadable file with
-                    // that empty list.
+                    // reaches the caller, so no later Save replaces the file with an empty list.
                     return (ApplicationSettings)serializer.Deserialize(fileWriter);
                 }
                 catch (Exception)
@@ -84,7 +83,7 @@ namespace ZALNERO.Atlas.Adapter
                         Debugger.Break();
                     }
 
-                    return new ApplicationSettings();
+                    throw;
                 }
             }
         }

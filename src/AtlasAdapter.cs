@@ -901,7 +901,8 @@ namespace ZALNERO.Atlas.Adapter
         /// <summary>
         /// OverwriteChanges makes server values replace the tracked Sessions, and the previous
         /// merge option is restored in finally so other queries keep their behaviour.
-        /// AutoReloadSessions switches this off.
+        /// AutoReloadSessions switches this off. Callers queue it on the adapter's scheduler, as the
+        /// hub calls in on its own threads and the context is not thread-safe.
         /// </summary>
         private void RefreshCurrentPatientSessions()
         {
@@ -978,7 +979,7 @@ namespace ZALNERO.Atlas.Adapter
             // id 128 and a Crud value other than 2. Subscribers still get every change afterwards.
             if (this.CurrentPatient?.Id == change.PatientId && change.PermissionObjectId == 128 && change.Crud != 2)
             {
-                this.RefreshCurrentPatientSessions();
+                this.ExecuteAsync(this.RefreshCurrentPatientSessions);
             }
 
             if (this.DataChanged == null)
@@ -1112,7 +1113,7 @@ namespace ZALNERO.Atlas.Adapter
                 return;
             this.CurrentPatient = newPatient;
 
-            this.RefreshCurrentPatientSessions();
+            this.ExecuteAsync(this.RefreshCurrentPatientSessions);
 
             if (this.PatientChanged == null)
                 return;

@@ -67,7 +67,8 @@ namespace ZALNERO.Atlas.Adapter
                 catch (Exception e)
                 {
                     // Query and transport failures are swallowed, so the previously loaded lists
-                    // stay in place. Any other exception is rethrown.
+                    // stay in place, empty when no load has succeeded yet. Any other exception is
+                    // rethrown.
                     if (!(e is System.Data.Services.Client.DataServiceQueryException) &&
                         !(e is System.Net.WebException))
                         throw;
@@ -76,8 +77,8 @@ namespace ZALNERO.Atlas.Adapter
             }
         }
         private IEnumerable<Group> groups;
-        private IEnumerable<Permission> permissions;
-        private IEnumerable<PermissionGroup> permissionsGroups;
+        private IEnumerable<Permission> permissions = new List<Permission>();
+        private IEnumerable<PermissionGroup> permissionsGroups = new List<PermissionGroup>();
 
         public Crud GetPermission(PermissionObject obj)
         {

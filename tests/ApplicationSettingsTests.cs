@@ -44,13 +44,14 @@ namespace ZALNERO.Atlas.Adapter.Tests
         }
 
         [Fact]
-        public void LoadOfAnUnreadableFileGivesNoSettings()
+        public void LoadOfAnUnreadableFileFailsAndLeavesTheFile()
         {
             this.WithoutAppConfig(() =>
             {
                 Directory.CreateDirectory(Folder);
                 File.WriteAllText(Path.Combine(Folder, "App.Config"), "<ApplicationSettings><Settings>");
-                Assert.Equal(0, ApplicationSettings.Load().Count);
+                Assert.Throws<InvalidOperationException>(() => ApplicationSettings.Load());
+                Assert.Equal("<ApplicationSettings><Settings>", File.ReadAllText(Path.Combine(Folder, "App.Config")));
             });
         }
 

@@ -1,6 +1,7 @@
 namespace ZALNERO.Atlas.Adapter.Tests
 {
     using System;
+    using System.Collections.Concurrent;
     using System.IO;
     using System.Linq;
     using System.Reflection;
@@ -97,6 +98,36 @@ namespace ZALNERO.Atlas.Adapter.Tests
                     adapter.Service.CurrentUserId = 2;
                 }
             });
+        }
+
+        [Fact]
+        public void SessionsOfANewPatientReloadOnTheAdaptersThreadNotOnTheHubs()
+        {
+            var adapterThread = new HeldWork();
+            SynchronizationContext.SetSynchronizationContext(adapterThread);
+            AtlasAdapterSettings.AutoReloadSessions = true;
+            var adapter = new AdapterModel(HubFixture.Tested).Adapter;
+            try
+            {
+                adapterThread.Clear();
+                var handler = typeof(AtlasAdapter).GetMethod("InvokePatientChanged", BindingFlags.NonPublic | BindingFlags.Instance);
+                var hubThread = new Thread(() =>
+                {
+                    handler.Invoke(adapter, new object[] { null, new GenericEventArgs<int, int>(3, 1) });
+                    handler.Invoke(adapter, new object[] { null, new GenericEventArgs<int, int>(1, 3) });
+                });
+                hubThread.Start();
+                hubThread.Join();
+                Assert.Empty(adapter.CurrentPatient.Sessions);
+
+                adapterThread.RunAll();
+                Assert.Equal(new[] { 5, 6 }, adapter.CurrentPatient.Sessions.Select(s => s.Id));
+            }
+            finally
+            {
+                AtlasAdapterSettings.AutoReloadSessions = false;
+                ((IDisposable)adapter).Dispose();
+            }
         }
 
         [Fact]
@@ -200,6 +231,30 @@ namespace ZALNERO.Atlas.Adapter.Tests
             ((IDisposable)adapter).Dispose();
             Assert.Null(adapter.Entities);
             Assert.False(Remoting.TcpClientConnection.Instance.IsConnected);
+        }
+
+        /// <summary>
+        /// Holds the work posted to the adapter's thread until the test runs it, as a busy UI thread
+        /// would.
+        /// </summary>
+        private class HeldWork : SynchronizationContext
+        {
+            private readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
+
+            public override void Post(SendOrPostCallback callback, object state) => this.posted.Enqueue(() => callback(state));
+
+            public void Clear()
+            {
+                while (this.posted.TryDequeue(out _))
+                {
+                }
+            }
+
+            public void RunAll()
+            {
+                while (this.posted.TryDequeue(out var work))
+                    work();
+            }
         }
 
         /// <summary>

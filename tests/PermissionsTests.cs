@@ -1,6 +1,8 @@
 namespace ZALNERO.Atlas.Adapter.Tests
 {
     using System;
+    using System.Reflection;
+    using Microsoft.Win32;
     using ZALNERO.Atlas.Interface;
     using Xunit;
 
@@ -30,6 +32,31 @@ namespace ZALNERO.Atlas.Adapter.Tests
                 Assert.False(permissions.HasDelete(PermissionObject.Dataset));
                 Assert.False(permissions.HasCurrentUserPermissionGroup());
             });
+        }
+
+        [Fact]
+        public void PermissionsGrantNothingWhenNoLoadHasSucceeded()
+        {
+            using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(@"Software\Evrovex\Atlas"))
+            {
+                this.hub.WithAdapter(HubFixture.Tested, adapter =>
+                {
+                    var url = (string)key.GetValue("DataServiceUrl");
+                    key.SetValue("DataServiceUrl", $"http://localhost:{HubFixture.FreePort()}/Atlas.svc/");
+                    adapter.ClearCache();
+                    key.SetValue("DataServiceUrl", url);
+                    var handler = typeof(AtlasAdapter).GetMethod("InvokeDataBaseConnectionChanged", BindingFlags.NonPublic | BindingFlags.Instance);
+                    handler.Invoke(adapter, new object[] { null, new GenericEventArgs<bool>(true) });
+                    try
+                    {
+                        Assert.Equal(Crud.None, new Permissions(adapter).GetPermission(PermissionObject.Dataset));
+                    }
+                    finally
+                    {
+                        handler.Invoke(adapter, new object[] { null, new GenericEventArgs<bool>(false) });
+                    }
+                });
+            }
         }
 
         [Fact]
