@@ -208,7 +208,8 @@ namespace ZALNERO.Atlas.Adapter
                 // Reads the 32-bit registry view. If the key is missing, Connect is never called,
                 // the remote object lookup below is expected to fail, and the catch records
                 // ConnectionToHubFailed.
-                var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"Software\Evrovex\Atlas", RegistryKeyPermissionCheck.ReadSubTree);
+                using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                using var key = baseKey.OpenSubKey(@"Software\Evrovex\Atlas", RegistryKeyPermissionCheck.ReadSubTree);
                 if (key != null)
                 {
                     var controlServiceUrl = (string)key.GetValue("ControlServiceUrl");
@@ -419,7 +420,8 @@ namespace ZALNERO.Atlas.Adapter
 
         private void CreateEntities()
         {
-            var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"Software\Evrovex\Atlas", RegistryKeyPermissionCheck.ReadSubTree);
+            using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+            using var key = baseKey.OpenSubKey(@"Software\Evrovex\Atlas", RegistryKeyPermissionCheck.ReadSubTree);
             // A missing key or value gives an empty string, and new Uri then throws.
             // InitializeData turns that into ConnectionToHubFailed, while ClearCache leaves
             // Entities null.
@@ -454,7 +456,8 @@ namespace ZALNERO.Atlas.Adapter
                 IEnumerable<EdmError> errors;
                 // Parses the service's metadata document. Success returns at once, while a parse
                 // failure or any exception falls through and marks the hub connection as failed.
-                if (EdmxReader.TryParse(XmlReader.Create(this.Entities.GetMetadataUri().AbsoluteUri), out this.annotatedModel, out errors))
+                using var reader = XmlReader.Create(this.Entities.GetMetadataUri().AbsoluteUri);
+                if (EdmxReader.TryParse(reader, out this.annotatedModel, out errors))
                 {
                     return;
                 }
@@ -520,7 +523,8 @@ namespace ZALNERO.Atlas.Adapter
         /// </summary>
         private static string GetExecutablePath(string exeName)
         {
-            var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"Software\Evrovex\Atlas", RegistryKeyPermissionCheck.ReadSubTree);
+            using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+            using var key = baseKey.OpenSubKey(@"Software\Evrovex\Atlas", RegistryKeyPermissionCheck.ReadSubTree);
             if (key == null)
             {
                 return null;
@@ -891,11 +895,11 @@ namespace ZALNERO.Atlas.Adapter
 
         private static int CountProcessesByName(string filename)
         {
-            // Uses WMI and matches the full executable path with ordinal, case-sensitive equality.
+            // Uses WMI and matches the full executable path ignoring case, as Windows paths do.
             // Processes whose path cannot be read report null and never match.
             using var searcher = new System.Management.ManagementObjectSearcher("SELECT ProcessId, ExecutablePath FROM Win32_Process");
             using var results = searcher.Get();
-            return results.Cast<System.Management.ManagementObject>().Count(m => (string)m["ExecutablePath"] == filename);
+            return results.Cast<System.Management.ManagementObject>().Count(m => string.Equals((string)m["ExecutablePath"], filename, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>

@@ -101,9 +101,9 @@ namespace ZALNERO.Atlas.Adapter.Remoting
             properties[ "secure" ] = true;
 
             // Create and register the ipc server channel
-            var serverChannel = new IpcChannel( properties, clientProvider, serverProvider );
+            Channel = new IpcChannel( properties, clientProvider, serverProvider );
 
-            ChannelServices.RegisterChannel( serverChannel, true );
+            ChannelServices.RegisterChannel( Channel, true );
 
             // Configure .NET remoting
             RemotingConfiguration.ApplicationName = applicationName;

@@ -19,7 +19,7 @@ namespace ZALNERO.Atlas.Adapter.Remoting
          var domainName = IPGlobalProperties.GetIPGlobalProperties().DomainName;
          var hostName = Dns.GetHostName();
          var fqdn = "";
-         if( ! hostName.Contains( domainName ) && domainName != "" )
+         if( ! hostName.EndsWith( "." + domainName, StringComparison.OrdinalIgnoreCase ) && domainName != "" )
          {
             fqdn = hostName + "." + domainName;
          }
