@@ -7,7 +7,6 @@ namespace ZALNERO.Atlas.Adapter.Tests
     using System.Reflection;
     using System.Threading;
     using System.Windows.Threading;
-    using Microsoft.Win32;
     using ZALNERO.Atlas.Adapter.DataService;
     using ZALNERO.Atlas.Interface;
     using Xunit;
@@ -56,19 +55,10 @@ namespace ZALNERO.Atlas.Adapter.Tests
         [Fact]
         public void ConnectWithoutAHubReportsConnectionToHubFailed()
         {
-            using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(@"Software\Evrovex\Atlas"))
-            {
-                var url = (string)key.GetValue("ControlServiceUrl");
-                key.SetValue("ControlServiceUrl", $"tcp://localhost:{HubFixture.FreePort()}/ApplicationServer");
-                try
-                {
-                    this.hub.WithAdapter(HubFixture.Tested, adapter => Assert.Equal(ConnectionError.ConnectionToHubFailed, adapter.ConnectionError));
-                }
-                finally
-                {
-                    key.SetValue("ControlServiceUrl", url);
-                }
-            }
+            HubFixture.WithRegistryValue(
+                "ControlServiceUrl",
+                $"tcp://localhost:{HubFixture.FreePort()}/ApplicationServer",
+                () => this.hub.WithAdapter(HubFixture.Tested, adapter => Assert.Equal(ConnectionError.ConnectionToHubFailed, adapter.ConnectionError)));
         }
 
         [Fact]
@@ -135,10 +125,9 @@ namespace ZALNERO.Atlas.Adapter.Tests
         {
             this.hub.WithAdapter(HubFixture.Tested, adapter =>
             {
-                var handler = typeof(AtlasAdapter).GetMethod("InvokeDataBaseConnectionChanged", BindingFlags.NonPublic | BindingFlags.Instance);
-                handler.Invoke(adapter, new object[] { null, new GenericEventArgs<bool>(true) });
+                HubFixture.NotifyDatabaseConnected(adapter, true);
                 Assert.True(adapter.ConnectedRemotely);
-                handler.Invoke(adapter, new object[] { null, new GenericEventArgs<bool>(false) });
+                HubFixture.NotifyDatabaseConnected(adapter, false);
                 Assert.False(adapter.ConnectedRemotely);
             });
         }

@@ -9,8 +9,10 @@ namespace ZALNERO.Atlas.Adapter.Tests
     using System.Linq;
     using System.Net;
     using System.Net.Sockets;
+    using System.Reflection;
     using System.Threading;
     using System.Xml.Linq;
+    using Microsoft.Win32;
     using ZALNERO.Atlas.Interface;
     using Xunit;
 
@@ -118,6 +120,37 @@ namespace ZALNERO.Atlas.Adapter.Tests
         public void WithAdapter(string guid, Action<IAtlasAdapter> test)
         {
             this.WithModel(guid, model => test(model.Adapter));
+        }
+
+        /// <summary>
+        /// Runs the action with a registry value of the hub's key set to this value, and puts the
+        /// hub's value back.
+        /// </summary>
+        public static void WithRegistryValue(string name, string value, Action action)
+        {
+            using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(@"Software\Evrovex\Atlas"))
+            {
+                var saved = key.GetValue(name);
+                key.SetValue(name, value);
+                try
+                {
+                    action();
+                }
+                finally
+                {
+                    key.SetValue(name, saved);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Passes the adapter the hub's database notification, which the refused licence keeps
+        /// from reaching it.
+        /// </summary>
+        public static void NotifyDatabaseConnected(IAtlasAdapter adapter, bool connected)
+        {
+            var handler = typeof(AtlasAdapter).GetMethod("InvokeDataBaseConnectionChanged", BindingFlags.NonPublic | BindingFlags.Instance);
+            handler.Invoke(adapter, new object[] { null, new GenericEventArgs<bool>(connected) });
         }
 
         public static int FreePort()

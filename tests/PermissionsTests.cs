@@ -1,8 +1,6 @@
 namespace ZALNERO.Atlas.Adapter.Tests
 {
     using System;
-    using System.Reflection;
-    using Microsoft.Win32;
     using ZALNERO.Atlas.Interface;
     using Xunit;
 
@@ -37,26 +35,19 @@ namespace ZALNERO.Atlas.Adapter.Tests
         [Fact]
         public void PermissionsGrantNothingWhenNoLoadHasSucceeded()
         {
-            using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(@"Software\Evrovex\Atlas"))
+            this.hub.WithAdapter(HubFixture.Tested, adapter =>
             {
-                this.hub.WithAdapter(HubFixture.Tested, adapter =>
+                HubFixture.WithRegistryValue("DataServiceUrl", $"http://localhost:{HubFixture.FreePort()}/Atlas.svc/", adapter.ClearCache);
+                HubFixture.NotifyDatabaseConnected(adapter, true);
+                try
                 {
-                    var url = (string)key.GetValue("DataServiceUrl");
-                    key.SetValue("DataServiceUrl", $"http://localhost:{HubFixture.FreePort()}/Atlas.svc/");
-                    adapter.ClearCache();
-                    key.SetValue("DataServiceUrl", url);
-                    var handler = typeof(AtlasAdapter).GetMethod("InvokeDataBaseConnectionChanged", BindingFlags.NonPublic | BindingFlags.Instance);
-                    handler.Invoke(adapter, new object[] { null, new GenericEventArgs<bool>(true) });
-                    try
-                    {
-                        Assert.Equal(Crud.None, new Permissions(adapter).GetPermission(PermissionObject.Dataset));
-                    }
-                    finally
-                    {
-                        handler.Invoke(adapter, new object[] { null, new GenericEventArgs<bool>(false) });
-                    }
-                });
-            }
+                    Assert.Equal(Crud.None, new Permissions(adapter).GetPermission(PermissionObject.Dataset));
+                }
+                finally
+                {
+                    HubFixture.NotifyDatabaseConnected(adapter, false);
+                }
+            });
         }
 
         [Fact]
