@@ -68,13 +68,13 @@ namespace ZALNERO.Atlas.Adapter
 
             // Load the settings file.
             XmlSerializer serializer = new XmlSerializer(typeof(ApplicationSettings));
-            using (TextReader fileWriter = new StreamReader(path))
+            using (TextReader fileReader = new StreamReader(path))
             {
                 try
                 {
                     // Any deserialization failure, such as malformed XML or an unexpected layout,
                     // reaches the caller, so no later Save replaces the file with an empty list.
-                    return (ApplicationSettings)serializer.Deserialize(fileWriter);
+                    return (ApplicationSettings)serializer.Deserialize(fileReader);
                 }
                 catch (Exception)
                 {

@@ -18,17 +18,17 @@ namespace ZALNERO.Atlas.Adapter
         public Permissions(IAtlasAdapter adapter)
         {
             this.adapter = adapter;
-            LoadEntites();
+            LoadEntities();
             Adapter.DataChanged += AdapterOnDataChanged;
-            Adapter.UserChanged += (sender, id) => LoadEntites();
+            Adapter.UserChanged += (sender, id) => LoadEntities();
         }
 
         public Permissions(IAdapterModel adapterModel)
         {
             this.adapterModel = adapterModel;
-            LoadEntites();
+            LoadEntities();
             Adapter.DataChanged += AdapterOnDataChanged;
-            Adapter.UserChanged += (sender, id) => LoadEntites();
+            Adapter.UserChanged += (sender, id) => LoadEntities();
         }
 
         private void AdapterOnDataChanged(object sender, IHaveChanged data)
@@ -37,11 +37,11 @@ namespace ZALNERO.Atlas.Adapter
             // change data is ignored.
             if (data != null && (data.PermissionObjectId & (int)(PermissionObject.Dataset | PermissionObject.PermissionGroup | PermissionObject.Workflow)) != 0)
             {
-                LoadEntites();
+                LoadEntities();
             }
         }
 
-        private void LoadEntites()
+        private void LoadEntities()
         {
             Adapter.Entities.TryLoadProperty(Adapter.CurrentUser, nameof(User.Groups));
 
@@ -165,7 +165,7 @@ namespace ZALNERO.Atlas.Adapter
                 return false;
             }
 
-            LoadEntites();
+            LoadEntities();
 
             return Adapter.CurrentUser.Groups.Count > 0;
         }

@@ -60,7 +60,7 @@ namespace ZALNERO.Atlas.Adapter.Remoting
          try
          {
             // create client channel to api server
-            var clientPovider = new BinaryClientFormatterSinkProvider();
+            var clientProvider = new BinaryClientFormatterSinkProvider();
             var serverProvider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full };
 
             var properties = new Hashtable();
@@ -71,7 +71,7 @@ namespace ZALNERO.Atlas.Adapter.Remoting
             properties[ "tokenImpersonationLevel" ] = TokenImpersonationLevel.Delegation;
             properties[ "secure" ] = true;
 
-            var clientChannel = new IpcChannel( properties, clientPovider, serverProvider );
+            var clientChannel = new IpcChannel( properties, clientProvider, serverProvider );
 
             serverAddress = serverUrl;
 

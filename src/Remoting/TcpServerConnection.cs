@@ -13,7 +13,7 @@ namespace ZALNERO.Atlas.Adapter.Remoting
 
    public class TcpServerConnection
    {
-      #region InstaceType enumeration
+      #region InstanceType enumeration
 
       /// <summary>
       /// Enumeration for the instance type of the remote object.
