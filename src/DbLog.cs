@@ -153,8 +153,7 @@ namespace ZALNERO.Atlas.Adapter
 			{
 
 				// parse the values into ints and get the maximum (all should be the same, expected max is n-1 for n arguments)
-				IEnumerable<string> distinctValuesWithoutBracket = matches.Select(m => m.Value).Distinct();
-				numMarkups = distinctValuesWithoutBracket.Select(m => int.Parse(m.Replace("{", string.Empty))).Max() + 1;
+				numMarkups = distinctValues.Select(m => int.Parse(m.Replace("{", string.Empty))).Max() + 1;
 			}
 			else
 			{

@@ -72,8 +72,7 @@ namespace ZALNERO.Atlas.Adapter
             {
                 try
                 {
-                    var result = query.ToList();
-                    return result;
+                    return query.ToList();
                 }
                 catch (Exception ex)
                 {
@@ -81,8 +80,7 @@ namespace ZALNERO.Atlas.Adapter
                     {
                         System.Diagnostics.Debugger.Break();
                     }
-                    var action = failAction.Invoke(ex);
-                    if (!action) return new List<T>();
+                    if (!failAction.Invoke(ex)) return new List<T>();
                 }
             }
         }
@@ -97,13 +95,11 @@ namespace ZALNERO.Atlas.Adapter
             {
                 try
                 {
-                    var result = query.FirstOrDefault();
-                    return result;
+                    return query.FirstOrDefault();
                 }
                 catch (Exception ex)
                 {
-                    var action = failAction.Invoke(ex);
-                    if (!action) return default(T);
+                    if (!failAction.Invoke(ex)) return default(T);
                 }
             }
         }
@@ -119,8 +115,7 @@ namespace ZALNERO.Atlas.Adapter
             {
                 try
                 {
-                    DataServiceQueryContinuation continuation;
-                    continuation = context.LoadProperty(entity, propertyName).GetContinuation();
+                    DataServiceQueryContinuation continuation = context.LoadProperty(entity, propertyName).GetContinuation();
                     while (continuation != null)
                     {
                         continuation = context.LoadProperty(entity, propertyName, continuation).GetContinuation();
@@ -130,8 +125,7 @@ namespace ZALNERO.Atlas.Adapter
                 catch (Exception ex)
                 {
                     if (failAction == null) return;
-                    var action = failAction.Invoke(ex);
-                    if (!action) return;
+                    if (!failAction.Invoke(ex)) return;
                 }
             }
         }
@@ -145,13 +139,11 @@ namespace ZALNERO.Atlas.Adapter
             {
                 try
                 {
-                    var response = context.SaveChanges();
-                    return response;
+                    return context.SaveChanges();
                 }
                 catch (Exception ex)
                 {
-                    var action = failAction.Invoke(ex);
-                    if (!action) return null;
+                    if (!failAction.Invoke(ex)) return null;
                 }
             }
         }
@@ -167,8 +159,7 @@ namespace ZALNERO.Atlas.Adapter
                 }
                 catch (Exception ex)
                 {
-                    var actionResult = failAction.Invoke(ex);
-                    if (!actionResult) return;
+                    if (!failAction.Invoke(ex)) return;
                 }
             }
         }
@@ -191,8 +182,7 @@ namespace ZALNERO.Atlas.Adapter
                 }
                 catch (Exception ex)
                 {
-                    var actionResult = failAction.Invoke(ex);
-                    if (!actionResult) return;
+                    if (!failAction.Invoke(ex)) return;
                 }
             }
         }
