@@ -207,19 +207,20 @@ namespace ZALNERO.Atlas.Adapter.Tests
         [Fact]
         public void ClearCacheDisconnectAndDisposeDropTheirState()
         {
-            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
-            var adapter = new AdapterModel(HubFixture.Tested).Adapter;
-            var entities = adapter.Entities;
-            adapter.ClearCache();
-            Assert.NotSame(entities, adapter.Entities);
-            Assert.Equal(3, adapter.Entities.Patient.Where(p => p.Id == 3).Single().Id);
+            this.hub.WithAdapter(HubFixture.Tested, adapter =>
+            {
+                var entities = adapter.Entities;
+                adapter.ClearCache();
+                Assert.NotSame(entities, adapter.Entities);
+                Assert.Equal(3, adapter.Entities.Patient.Where(p => p.Id == 3).Single().Id);
 
-            adapter.Disconnect();
-            Assert.False(adapter.Service.GetApplication(HubFixture.Tested).IsConnected);
+                adapter.Disconnect();
+                Assert.False(adapter.Service.GetApplication(HubFixture.Tested).IsConnected);
 
-            ((IDisposable)adapter).Dispose();
-            Assert.Null(adapter.Entities);
-            Assert.False(Remoting.TcpClientConnection.Instance.IsConnected);
+                ((IDisposable)adapter).Dispose();
+                Assert.Null(adapter.Entities);
+                Assert.False(Remoting.TcpClientConnection.Instance.IsConnected);
+            });
         }
 
         /// <summary>
